@@ -1,0 +1,8 @@
+namespace DBHelper
+{
+	public enum DBType
+	{
+		MsSql = 0,
+		MsAccess
+	}
+}

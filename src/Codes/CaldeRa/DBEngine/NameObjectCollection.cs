@@ -1,0 +1,123 @@
+using System;
+using System.Collections.Specialized;
+using System.Runtime.CompilerServices;
+
+namespace DBHelper
+{
+    public sealed partial class NameObjectCollection : NameObjectCollectionBase
+    {
+        #region Basecode
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public NameObjectCollection()
+            : base()
+        {
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public NameObjectCollection(string[] keys,
+            object[] values)
+            : base()
+        {
+            if (keys.Length == values.Length)
+            {
+                for (int i = 0; i < keys.Length; i++)
+                {
+                    BaseAdd(keys[i], values[i]);
+                }
+            }
+        }
+
+        public object this[string name]
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get
+            {
+                if (IndexOfKey(name) >= 0)
+                {
+                    return BaseGet(name);
+                }
+                return null;
+            }
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            set
+            {
+                if (IndexOfKey(name) >= 0)
+                {
+                    BaseSet(name, value);
+                }
+            }
+        }
+
+        public object this[int index]
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get
+            {
+                if (index >= 0 && index < Count)
+                {
+                    return BaseGet(index);
+                }
+                return null;
+            }
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            set
+            {
+                if (index >= 0 && index < Count)
+                {
+                    BaseSet(index, value);
+                }
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public new void Add(string name, object value)
+        {
+            if (BaseGet(name) == null)
+            {
+                BaseAdd(name, value);
+            }
+            else
+            {
+                BaseSet(name, value);
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public new void RemoveAt(int index)
+        {
+            BaseRemoveAt(index);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public new void Remove(string name)
+        {
+            BaseRemove(name);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public new void Clear()
+        {
+            BaseClear();
+        }
+
+        #endregion
+
+        #region Function
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public object CreateModel(Type modeltype)
+        {
+            var obj = Activator.CreateInstance(modeltype);
+
+            foreach (var item in this)
+            {
+                modeltype.GetProperty((string)item).SetValue(obj,
+                    this[(string)item], null);
+            }
+
+            return obj;
+        }
+        #endregion
+    }
+}

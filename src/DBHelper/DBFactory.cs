@@ -1,0 +1,230 @@
+using System;
+using System.Data;
+using System.Data.SqlClient;
+using System.Reflection;
+using DataAbstractions;
+using DataAccessStubs;
+
+namespace DBHelper
+{
+    /// <summary>
+    /// 获取DBFactory对象
+    /// </summary>
+    public sealed class DBFactory
+    {
+        /// <summary>
+        /// 构造函数
+        /// </summary>
+        /// <param name="dbType">数据库类型<see cref="DBType"/>枚举</param>
+        /// <param name="connectionString">连接字符串</param>
+        public DBFactory(DBType dbType, string connectionString)
+        {
+            _connectionString = connectionString;
+
+            string sqlDBTypeName = typeof(DBType).FullName.Replace("Type", "Provider") + "." + dbType.ToString() + "Provider";
+
+            //创建实例
+            _dbProvider = (IDatabaseExecutor)Assembly.Load("DBHelper").CreateInstance(sqlDBTypeName);
+        }
+
+
+
+        /// <summary>
+        /// 构造函数，SQL Server
+        /// </summary>
+        /// <param name="connectionString">连接字符串</param>
+        public DBFactory(string connectionString)
+        {
+            _connectionString = connectionString;
+
+            //创建实例
+            _dbProvider = new SqlCommandExecutor();
+        }
+
+
+
+        #region public method
+
+        /// <summary>
+        /// 非查询语句
+        /// </summary>
+        /// <param name="cmdType">执行类型</param>
+        /// <param name="cmdText">语句</param>
+        /// <returns>行数</returns>
+        public int NonQuery(CommandType cmdType, string cmdText)
+        {
+            return _dbProvider.ExecuteNonQuery(_connectionString, cmdType, cmdText);
+        }
+
+        /// <summary>
+        /// 非查询语句
+        /// </summary>
+        /// <param name="cmdType">执行类型</param>
+        /// <param name="cmdText">语句</param>
+        /// <param name="cmdParms">参数</param>
+        /// <returns>行数</returns>
+        public int NonQuery(CommandType cmdType, string cmdText, NameObjectCollection cmdParms)
+        {
+            return _dbProvider.ExecuteNonQuery(_connectionString, cmdType, cmdText, cmdParms);
+        }
+
+        /// <summary>
+        /// 非查询语句,存储过程与输出参数使用
+        /// </summary>
+        /// <param name="cmdType">执行类型</param>
+        /// <param name="cmdText">语句</param>
+        /// <param name="dbReturn">返回参数</param>
+        /// <returns>影响行数</returns>
+        public int NonQuery(CommandType cmdType, string cmdText, ref NameObjectCollection dbReturn)
+        {
+            return _dbProvider.ExecuteNonQuery(_connectionString, cmdType, cmdText, new NameObjectCollection(), ref dbReturn);
+        }
+
+        /// <summary>
+        /// 非查询语句,存储过程与输出参数使用
+        /// </summary>
+        /// <param name="cmdType">执行类型</param>
+        /// <param name="cmdText">语句</param>
+        /// <param name="cmdParms">参数</param>
+        /// <param name="dbReturn">返回参数</param>
+        /// <returns>行数</returns>
+        public int NonQuery(CommandType cmdType, string cmdText, NameObjectCollection cmdParms, ref NameObjectCollection dbReturn)
+        {
+            return _dbProvider.ExecuteNonQuery(_connectionString, cmdType, cmdText, cmdParms, ref dbReturn);
+        }
+
+        /// <summary>
+        /// 非查询语句
+        /// </summary>
+        /// <param name="cmdType">执行类型</param>
+        /// <param name="cmdText">语句</param>
+        /// <param name="cmdParms">参数</param>
+        /// <returns>行数</returns>
+        public int NonQuery(CommandType cmdType, string cmdText, SqlParameter[] cmdParms)
+        {
+            return _dbProvider.ExecuteNonQuery(_connectionString, cmdType, cmdText, cmdParms);
+        }
+
+        /// <summary>
+        /// 查询单行记录
+        /// </summary>
+        /// <param name="cmdType">执行类型</param>
+        /// <param name="cmdText">SQL语句</param>
+        /// <returns>单行记录</returns>
+        public NameObjectCollection GetDataRow(CommandType cmdType, string cmdText)
+        {
+            return _dbProvider.ExecuteSingleRow(_connectionString, cmdType, cmdText);
+        }
+
+        /// <summary>
+        /// 查询单行记录
+        /// </summary>
+        /// <param name="cmdType">执行类型</param>
+        /// <param name="cmdText">SQL语句</param>
+        /// <param name="cmdParms">参数</param>
+        /// <returns>单行记录</returns>
+        public NameObjectCollection GetDataRow(CommandType cmdType, string cmdText, NameObjectCollection cmdParms)
+        {
+            return _dbProvider.ExecuteSingleRow(_connectionString, cmdType, cmdText, cmdParms);
+        }
+
+        /// <summary>
+        /// 查询单行记录
+        /// </summary>
+        /// <param name="cmdType">执行类型</param>
+        /// <param name="cmdText">SQL语句</param>
+        /// <param name="cmdParms">参数</param>
+        /// <returns>单行记录</returns>
+        public NameObjectCollection GetDataRow(CommandType cmdType, string cmdText, SqlParameter[] cmdParms)
+        {
+            return _dbProvider.ExecuteSingleRow(_connectionString, cmdType, cmdText, cmdParms);
+        }
+
+        /// <summary>
+        /// 获取DataSet对象
+        /// </summary>
+        /// <param name="cmdType">执行类型</param>
+        /// <param name="cmdText">SQL语句</param>
+        /// <returns>DataSet</returns>
+        public DataSet GetDataSet(CommandType cmdType, string cmdText)
+        {
+            return _dbProvider.ExecuteFill(_connectionString, cmdType, cmdText);
+        }
+
+        /// <summary>
+        /// 获取DataSet对象
+        /// </summary>
+        /// <param name="cmdType">执行类型</param>
+        /// <param name="cmdText">SQL语句</param>
+        /// <param name="cmdParms">参数</param>
+        /// <returns>DataSet</returns>
+        public DataSet GetDataSet(CommandType cmdType, string cmdText, NameObjectCollection cmdParms)
+        {
+            return _dbProvider.ExecuteFill(_connectionString, cmdType, cmdText, cmdParms);
+        }
+
+        /// <summary>
+        /// 获取DataSet对象
+        /// </summary>
+        /// <param name="cmdType">执行类型</param>
+        /// <param name="cmdText">SQL语句</param>
+        /// <param name="cmdParms">参数</param>
+        /// <returns>DataSet</returns>
+        public DataSet GetDataSet(CommandType cmdType, string cmdText, SqlParameter[] cmdParms)
+        {
+            return _dbProvider.ExecuteFill(_connectionString, cmdType, cmdText, cmdParms);
+        }
+
+        /// <summary>
+        /// 获取DataReader对象
+        /// </summary>
+        /// <param name="cmdType">执行类型</param>
+        /// <param name="cmdText">SQL语句</param>
+        /// <returns>DataReader</returns>
+        public SqlDataReader GetDataReader(CommandType cmdType, string cmdText)
+        {
+            return _dbProvider.ExecuteReader(_connectionString, cmdType, cmdText);
+        }
+
+        /// <summary>
+        /// 获取DataReader对象
+        /// </summary>
+        /// <param name="cmdType">执行类型</param>
+        /// <param name="cmdText">SQL语句</param>
+        /// <param name="cmdParms">参数</param>
+        /// <returns>DataReader</returns>
+        public SqlDataReader GetDataReader(CommandType cmdType, string cmdText, NameObjectCollection cmdParms)
+        {
+            return _dbProvider.ExecuteReader(_connectionString, cmdType, cmdText, cmdParms);
+        }
+
+        /// <summary>
+        /// 获取DataReader对象
+        /// </summary>
+        /// <param name="cmdType">执行类型</param>
+        /// <param name="cmdText">SQL语句</param>
+        /// <param name="cmdParms">参数</param>
+        /// <returns>DataReader</returns>
+        public SqlDataReader GetDataReader(CommandType cmdType, string cmdText, SqlParameter[] cmdParms)
+        {
+            return _dbProvider.ExecuteReader(_connectionString, cmdType, cmdText, cmdParms);
+        }
+
+        /// <summary>
+        /// 创建Transaction
+        /// </summary>
+        /// <returns>Transaction对象</returns>
+        public Transaction CreateTransaction()
+        {
+            SqlConnection conn = new SqlConnection(_connectionString);
+            if (conn.State != ConnectionState.Open) conn.Open();
+            return new Transaction(conn, _dbProvider);
+        }
+        #endregion
+
+        #region private property
+        private IDatabaseExecutor _dbProvider;
+        private string _connectionString;
+        #endregion
+    }
+}
