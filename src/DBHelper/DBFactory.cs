@@ -3,7 +3,8 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Reflection;
 using DataAbstractions;
-using DataAccessStubs;
+using DBHelper.DBProvider;
+using SqlTransactions;
 
 namespace DBHelper
 {
@@ -38,7 +39,7 @@ namespace DBHelper
             _connectionString = connectionString;
 
             //创建实例
-            _dbProvider = new SqlCommandExecutor();
+            _dbProvider = new MsSqlProvider();
         }
 
 
@@ -216,9 +217,57 @@ namespace DBHelper
         /// <returns>Transaction对象</returns>
         public Transaction CreateTransaction()
         {
-            SqlConnection conn = new SqlConnection(_connectionString);
-            if (conn.State != ConnectionState.Open) conn.Open();
-            return new Transaction(conn, _dbProvider);
+            return new ConnectionTransaction(_connectionString);
+        }
+        #endregion
+
+        #region internal method
+
+        /// <summary>
+        /// 查询语句，返回第一个DataTable(语句中的$参数换成@参数)
+        /// </summary>
+        /// <param name="cmdText">SQL语句</param>
+        /// <param name="cmdParms">参数</param>
+        /// <returns>DataTable</returns>
+        internal DataTable Execute(string cmdText, NameObjectCollection cmdParms)
+        {
+            return Execute(cmdText, CommandType.Text, cmdParms);
+        }
+
+        /// <summary>
+        /// 查询语句，返回第一个DataTable(语句中的$参数换成@参数)
+        /// </summary>
+        /// <param name="cmdText">SQL语句</param>
+        /// <param name="cmdType">执行类型</param>
+        /// <param name="cmdParms">参数</param>
+        /// <returns>DataTable</returns>
+        internal DataTable Execute(string cmdText, CommandType cmdType, NameObjectCollection cmdParms)
+        {
+            return GetDataSet(cmdType, cmdText.Replace("$", "@"), cmdParms).Tables[0];
+        }
+
+        /// <summary>
+        /// 查询语句，返回第一行第一列(语句中的$参数换成@参数)
+        /// </summary>
+        /// <param name="cmdText">SQL语句</param>
+        /// <param name="cmdType">执行类型</param>
+        /// <param name="cmdParms">参数</param>
+        /// <returns>第一行第一列的值</returns>
+        internal object Scalar(string cmdText, CommandType cmdType, NameObjectCollection cmdParms)
+        {
+            return Execute(cmdText, cmdType, cmdParms).Rows[0][0];
+        }
+
+        /// <summary>
+        /// 非查询语句(语句中的$参数换成@参数)
+        /// </summary>
+        /// <param name="cmdText">SQL语句</param>
+        /// <param name="cmdType">执行类型</param>
+        /// <param name="cmdParms">参数</param>
+        /// <returns>行数</returns>
+        internal int NonQuery(string cmdText, CommandType cmdType, NameObjectCollection cmdParms)
+        {
+            return NonQuery(cmdType, cmdText.Replace("$", "@"), cmdParms);
         }
         #endregion
 

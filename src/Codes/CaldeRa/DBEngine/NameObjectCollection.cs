@@ -101,6 +101,22 @@ namespace DBHelper
             BaseClear();
         }
 
+        /// <summary>
+        /// 获取键的索引(不区分大小写)，不存在时返回-1
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private int IndexOfKey(string name)
+        {
+            for (int i = 0; i < Count; i++)
+            {
+                if (string.Equals(BaseGetKey(i), name, StringComparison.InvariantCultureIgnoreCase))
+                {
+                    return i;
+                }
+            }
+            return -1;
+        }
+
         #endregion
 
         #region Function

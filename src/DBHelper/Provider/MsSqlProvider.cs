@@ -6,12 +6,12 @@ using System.Runtime.CompilerServices;
 using DBHelper;
 using DataAbstractions;
 
-namespace DataAccessStubs
+namespace DBHelper.DBProvider
 {
     /// <summary>
     /// SQL Server 数据库操作类
     /// </summary>
-    internal partial class SqlCommandExecutor : IDatabaseExecutor
+    internal partial class MsSqlProvider : IDatabaseExecutor
     {
         #region Non Query
 
@@ -542,6 +542,20 @@ namespace DataAccessStubs
                 cmd.Parameters.Clear();
             }
             return ds;
+        }
+
+        /// <summary>
+        /// 把NameObjectCollection转换成SqlParameter数组
+        /// </summary>
+        /// <param name="param">参数(值为SqlParameter时原样使用，用于输出参数)</param>
+        /// <returns>SqlParameter数组</returns>
+        internal static SqlParameter[] FormatOracleParams(NameObjectCollection param)
+        {
+            SqlParameter[] result = new SqlParameter[param.Count];
+            for (int i = 0; i < param.Count; i++)
+                result[i] = param[i] as SqlParameter ?? new SqlParameter(param.Keys[i], param[i] ?? DBNull.Value);
+
+            return result;
         }
 
         #endregion
