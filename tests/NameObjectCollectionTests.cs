@@ -33,11 +33,11 @@ namespace DBHelper.Tests
 
             noc.Remove("Age");
             noc.RemoveAt(0);
-            Assert.Equal(1, noc.Count);
+            Assert.Single(noc);
             Assert.Equal("cid", noc[0]);
 
             noc.Clear();
-            Assert.Equal(0, noc.Count);
+            Assert.Empty(noc);
         }
 
         [Fact]

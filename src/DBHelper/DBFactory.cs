@@ -78,7 +78,7 @@ namespace DBHelper
         /// <returns>影响行数</returns>
         public int NonQuery(CommandType cmdType, string cmdText, ref NameObjectCollection dbReturn)
         {
-            return _dbProvider.ExecuteNonQuery(_connectionString, cmdType, cmdText, new NameObjectCollection(), ref dbReturn);
+            return _dbProvider.ExecuteNonQuery(_connectionString, cmdType, cmdText, dbReturn, ref dbReturn);
         }
 
         /// <summary>

@@ -17,7 +17,7 @@ namespace DBHelper
             NameObjectCollection noc = new NameObjectCollection();
 
             foreach (DataColumn column in dr.Table.Columns)
-                noc[column.ColumnName] = dr[column.ColumnName];
+                noc.Add(column.ColumnName, dr[column.ColumnName]);
 
             return noc;
         }

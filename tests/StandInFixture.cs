@@ -1,0 +1,43 @@
+using System;
+using System.Data;
+using System.IO;
+using SqlServerStandIn;
+using Xunit;
+
+namespace DBHelper.Tests
+{
+    /// <summary>
+    /// 数据库测试共用的SQL Server替身：127.0.0.1的空闲端口，新的数据库文件
+    /// </summary>
+    public sealed class StandInFixture
+    {
+        public StandInFixture()
+        {
+            int port = new TdsServer(Path.Combine(Path.GetTempPath(), "dbhelper-tests-" + Guid.NewGuid().ToString("N") + ".db")).Start(0);
+            ConnectionString = "Data Source=127.0.0.1," + port + ";Initial Catalog=dbhelper;User ID=sa;Password=sa;";
+        }
+
+        public string ConnectionString { get; }
+
+        /// <summary>
+        /// 新建一个Users表(Id自增、Name、Age)，写入给出的(Name, Age)行，返回表名
+        /// </summary>
+        public string CreateUsers(params (string Name, int Age)[] rows)
+        {
+            DBFactory db = new DBFactory(ConnectionString);
+            string table = "Users_" + Guid.NewGuid().ToString("N");
+            db.NonQuery(CommandType.Text, "create table [" + table + "] (Id int identity(1,1) primary key, Name nvarchar(50), Age int)");
+            foreach (var row in rows)
+            {
+                NameObjectCollection values = new NameObjectCollection(new[] { "name", "age" }, new object[] { row.Name, row.Age });
+                db.NonQuery(CommandType.Text, "insert into [" + table + "] (Name, Age) values (@name, @age)", values);
+            }
+            return table;
+        }
+    }
+
+    [CollectionDefinition("stand-in")]
+    public class StandInCollection : ICollectionFixture<StandInFixture>
+    {
+    }
+}
