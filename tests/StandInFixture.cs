@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.IO;
+using System.Linq;
 using SqlServerStandIn;
 using Xunit;
 
@@ -34,6 +35,25 @@ namespace DBHelper.Tests
             }
             return table;
         }
+
+        /// <summary>
+        /// 表中按Id排序的行，写成"Name:Age"
+        /// </summary>
+        public string[] Rows(string table)
+        {
+            return new DBFactory(ConnectionString).GetDataSet(CommandType.Text, "select Name, Age from [" + table + "] order by Id")
+                .Tables[0].Rows.Cast<DataRow>().Select(r => r["Name"] + ":" + r["Age"]).ToArray();
+        }
+    }
+
+    /// <summary>
+    /// Users表的实体
+    /// </summary>
+    public class User
+    {
+        public int Id { get; set; }
+        public string Name { get; set; }
+        public int Age { get; set; }
     }
 
     [CollectionDefinition("stand-in")]

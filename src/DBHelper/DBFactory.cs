@@ -42,6 +42,15 @@ namespace DBHelper
             _dbProvider = new MsSqlProvider();
         }
 
+        /// <summary>
+        /// 构造函数，TableMapping的语句在事务中执行
+        /// </summary>
+        /// <param name="transaction">事务</param>
+        internal DBFactory(Transaction transaction)
+        {
+            _transaction = transaction;
+        }
+
 
 
         #region public method
@@ -243,7 +252,8 @@ namespace DBHelper
         /// <returns>DataTable</returns>
         internal DataTable Execute(string cmdText, CommandType cmdType, NameObjectCollection cmdParms)
         {
-            return GetDataSet(cmdType, cmdText.Replace("$", "@"), cmdParms).Tables[0];
+            cmdText = cmdText.Replace("$", "@");
+            return (_transaction == null ? GetDataSet(cmdType, cmdText, cmdParms) : _transaction.ExecuteFill(cmdType, cmdText, cmdParms)).Tables[0];
         }
 
         /// <summary>
@@ -267,13 +277,15 @@ namespace DBHelper
         /// <returns>行数</returns>
         internal int NonQuery(string cmdText, CommandType cmdType, NameObjectCollection cmdParms)
         {
-            return NonQuery(cmdType, cmdText.Replace("$", "@"), cmdParms);
+            cmdText = cmdText.Replace("$", "@");
+            return _transaction == null ? NonQuery(cmdType, cmdText, cmdParms) : _transaction.ExecuteNonQuery(cmdType, cmdText, cmdParms);
         }
         #endregion
 
         #region private property
         private IDatabaseExecutor _dbProvider;
         private string _connectionString;
+        private Transaction _transaction;
         #endregion
     }
 }
