@@ -127,8 +127,7 @@ namespace DBHelper
                 {
                     index++;
 
-                    if ((index < whereitems.Count
-                        && whereitems[whereitems.Keys.ToList()[index]].OrLinkFlag == SqlWhereOrLink.OrBegin)
+                    if (item.Value.OrLinkFlag == SqlWhereOrLink.OrBegin
                         || orindex > 0)
                     {
                         orindex++;
@@ -136,11 +135,7 @@ namespace DBHelper
                         {
                             sql.AppendFormat("(");
                         }
-                        else if (item.Value.OrLinkFlag == SqlWhereOrLink.OrEnd)
-                        {
-                            orindex = 0;
-                        }
-                        sql.AppendFormat("([{0}]", item.Key);
+                        sql.AppendFormat("[{0}]", item.Key);
                     }
                     else
                     {
@@ -203,38 +198,32 @@ namespace DBHelper
                             break;
                     }
 
-                    if (orindex > 1)
-                    {
-                        sql.AppendFormat(" or ");
-                    }
-
                     if (orindex == 1)
                     {
-                        objs.Add(string.Format("X_auto_{0}", index), item.Value.Value);
+                        objs.Add(string.Format("auto_{0}", index), item.Value.Value);
                     }
                     else
                     {
                         if (orindex > 0)
                         {
-                            objs.Add(string.Format("X_auto_{0}", index), item.Value.Value);
+                            objs.Add(string.Format("auto_{0}", index), item.Value.Value);
                         }
                         else
                         {
                             objs.Add(string.Format("auto_{0}", index),
-                                (((item.Value.Condition == SqlCondition.Like) ? "%" : string.Empty) 
-                                + (string)item.Value.Value
-                                + ((item.Value.Condition == SqlCondition.Like) ? "%" : string.Empty)));
+                                (item.Value.Condition == SqlCondition.Like) ? "%" + item.Value.Value + "%" : item.Value.Value);
                         }
                     }
 
                     if (orindex > 0 && item.Value.OrLinkFlag == SqlWhereOrLink.OrEnd)
                     {
                         sql.AppendFormat(") ");
+                        orindex = 0;
                     }
 
                     if (index < whereitems.Count)
                     {
-                        sql.AppendFormat(" and ");
+                        sql.AppendFormat((orindex > 0) ? " or " : " and ");
                     }
                 }
             }

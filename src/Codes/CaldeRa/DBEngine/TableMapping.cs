@@ -124,7 +124,7 @@ namespace DBHelper
             params string[] columns)
         {
             StringBuilder _sql = new StringBuilder();
-            _sql.AppendFormat("select TAB_ROWINDEX.*,max(ROW_NUM) over() as RECORD_COUNTINDEX from ");
+            _sql.AppendFormat("select TAB_ROWINDEX.* from ");
             _sql.AppendFormat("               (select ROW_NUMBER() Over(");
 
             #region 添加检索的结果排序
@@ -133,7 +133,7 @@ namespace DBHelper
                 _sql.AppendFormat(" order by {0}", orderexpression);
             #endregion
 
-            _sql.AppendFormat(") as ROW_NUM,{0} from [{1}]",
+            _sql.AppendFormat(") as ROW_NUM,count(*) over() as RECORD_COUNTINDEX,{0} from [{1}]",
                 columns.Length == 0 ? "*" : string.Join(",", columns),
                 this._tablename);
 
@@ -207,7 +207,7 @@ namespace DBHelper
         {
             StringBuilder _sql = new StringBuilder();
             _sql.AppendFormat("select * from ");
-            _sql.AppendFormat("               (select {0} from [{1}]", 
+            _sql.AppendFormat("               (select top 1 {0} from [{1}]", 
                 columnexpression,
                 this._tablename);
 
@@ -287,7 +287,7 @@ namespace DBHelper
         {
             StringBuilder _sql = new StringBuilder();
             _sql.AppendFormat("select * from ");
-            _sql.AppendFormat("               (select {0} from [{1}]",
+            _sql.AppendFormat("               (select top 1 {0} from [{1}]",
                 columnexpression,
                 this._tablename);
 
