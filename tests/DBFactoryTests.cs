@@ -1,3 +1,4 @@
+using System;
 using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
@@ -82,17 +83,24 @@ namespace DBHelper.Tests
         }
 
         [Fact]
-        public void ClosingTheReaderClosesItsConnection()
+        public void ClosingEachReaderClosesItsConnection()
         {
-            string table = _standIn.CreateUsers(("ann", 30));
+            string table = _standIn.CreateUsers(("ann", 30), ("bob", 40));
             DBFactory onePooledConnection = new DBFactory(_standIn.ConnectionString + "Max Pool Size=1;Connect Timeout=3;");
-
-            for (int i = 0; i < 2; i++)
+            string sql = "select Name from [" + table + "] where Age > @age";
+            Func<SqlDataReader>[] forms =
             {
-                using (SqlDataReader reader = onePooledConnection.GetDataReader(CommandType.Text, "select Name from [" + table + "]"))
+                () => onePooledConnection.GetDataReader(CommandType.Text, "select Name from [" + table + "] where Age > 35"),
+                () => onePooledConnection.GetDataReader(CommandType.Text, sql, new NameObjectCollection(new[] { "age" }, new object[] { 35 })),
+                () => onePooledConnection.GetDataReader(CommandType.Text, sql, new[] { new SqlParameter("@age", 35) }),
+            };
+
+            foreach (Func<SqlDataReader> form in forms)
+            {
+                using (SqlDataReader reader = form())
                 {
                     Assert.True(reader.Read());
-                    Assert.Equal("ann", reader.GetString(0));
+                    Assert.Equal("bob", reader.GetString(0));
                 }
             }
         }
