@@ -123,31 +123,44 @@ namespace SqlServerStandIn
             using (_client)
             using (_runner)
             {
-                while (Receive(out byte type, out byte status, out byte[] data))
+                try
                 {
-                    if ((status & 0x08) != 0) _runner.Reset();
-                    switch (type)
-                    {
-                        case 0x12:
-                            // VERSION、ENCRYPTION(2:不支持，不用TLS)、INSTOPT、MARS
-                            Send(new byte[] { 0, 0, 21, 0, 6, 1, 0, 27, 0, 1, 2, 0, 28, 0, 1, 4, 0, 29, 0, 1, 0xFF, 16, 0, 0, 0, 0, 0, 2, 0, 0 });
-                            break;
-                        case 0x10:
-                            Send(Login(data));
-                            break;
-                        case 0x01:
-                            Send(Respond(0xFD, w => _runner.Run(w, Encoding.Unicode.GetString(data, Headers(data), data.Length - Headers(data)), new List<Param>(), null, false)));
-                            break;
-                        case 0x03:
-                            Send(Respond(0xFE, w => Rpc(w, data)));
-                            break;
-                        case 0x0E:
-                            Send(Respond(0xFD, w => TransactionRequest(w, BitConverter.ToUInt16(data, Headers(data)))));
-                            break;
-                        case 0x06:
-                            Send(Respond(0xFD, w => { }, 0x20));
-                            break;
-                    }
+                    Serve();
+                }
+                catch (IOException)
+                {
+                    // 客户端断开了连接
+                }
+            }
+        }
+
+        private void Serve()
+        {
+            while (true)
+            {
+                byte[] data = Receive(out byte type, out byte status);
+                if ((status & 0x08) != 0) _runner.Reset();
+                switch (type)
+                {
+                    case 0x12:
+                        // VERSION、ENCRYPTION(2:不支持，不用TLS)、INSTOPT、MARS
+                        Send(new byte[] { 0, 0, 21, 0, 6, 1, 0, 27, 0, 1, 2, 0, 28, 0, 1, 4, 0, 29, 0, 1, 0xFF, 16, 0, 0, 0, 0, 0, 2, 0, 0 });
+                        break;
+                    case 0x10:
+                        Send(Login(data));
+                        break;
+                    case 0x01:
+                        Send(Respond(0xFD, w => _runner.Run(w, Encoding.Unicode.GetString(data, Headers(data), data.Length - Headers(data)), new List<Param>(), null, false)));
+                        break;
+                    case 0x03:
+                        Send(Respond(0xFE, w => Rpc(w, data)));
+                        break;
+                    case 0x0E:
+                        Send(Respond(0xFD, w => TransactionRequest(w, BitConverter.ToUInt16(data, Headers(data)))));
+                        break;
+                    case 0x06:
+                        Send(Respond(0xFD, w => { }, 0x20));
+                        break;
                 }
             }
         }
@@ -228,29 +241,23 @@ namespace SqlServerStandIn
             return w.ToArray();
         }
 
-        private bool Receive(out byte type, out byte status, out byte[] data)
+        /// <summary>
+        /// 读一个完整的请求(到状态位0x01的最后一个包)
+        /// </summary>
+        private byte[] Receive(out byte type, out byte status)
         {
             MemoryStream message = new MemoryStream();
             byte[] header = new byte[8];
             type = status = 0;
-            data = null;
-            try
+            do
             {
-                do
-                {
-                    _stream.ReadExactly(header);
-                    if (message.Length == 0) { type = header[0]; status = header[1]; }
-                    byte[] body = new byte[((header[2] << 8) | header[3]) - 8];
-                    _stream.ReadExactly(body);
-                    message.Write(body);
-                } while ((header[1] & 0x01) == 0);
-            }
-            catch (IOException)
-            {
-                return false;
-            }
-            data = message.ToArray();
-            return true;
+                _stream.ReadExactly(header);
+                if (message.Length == 0) { type = header[0]; status = header[1]; }
+                byte[] body = new byte[((header[2] << 8) | header[3]) - 8];
+                _stream.ReadExactly(body);
+                message.Write(body);
+            } while ((header[1] & 0x01) == 0);
+            return message.ToArray();
         }
 
         private void Send(byte[] data)

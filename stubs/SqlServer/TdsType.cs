@@ -175,7 +175,7 @@ namespace SqlServerStandIn
                     data = _length == 4 ? BitConverter.GetBytes(Convert.ToSingle(value, Inv)) : BitConverter.GetBytes(Convert.ToDouble(value, Inv));
                     break;
                 case DecimalN:
-                    SqlDecimal d = SqlDecimal.ConvertToPrecScale(new SqlDecimal(Math.Round(Convert.ToDecimal(value, Inv), _scale)), _precision, _scale);
+                    SqlDecimal d = SqlDecimal.ConvertToPrecScale(new SqlDecimal(Math.Round(Convert.ToDecimal(value, Inv), _scale, MidpointRounding.AwayFromZero)), _precision, _scale);
                     data = new byte[_length];
                     data[0] = d.IsPositive ? (byte)1 : (byte)0;
                     Buffer.BlockCopy(d.Data, 0, data, 1, _length - 1);
