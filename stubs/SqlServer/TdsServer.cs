@@ -38,16 +38,10 @@ namespace SqlServerStandIn
 
         private void Accept()
         {
-            try
+            while (true)
             {
-                while (true)
-                {
-                    TcpClient client = _listener.AcceptTcpClient();
-                    new Thread(() => new Session(client, new SqliteRunner(_file, _procedures)).Run()) { IsBackground = true }.Start();
-                }
-            }
-            catch (SocketException)
-            {
+                TcpClient client = _listener.AcceptTcpClient();
+                new Thread(() => new Session(client, new SqliteRunner(_file, _procedures)).Run()) { IsBackground = true }.Start();
             }
         }
     }
