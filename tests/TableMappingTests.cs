@@ -57,6 +57,8 @@ namespace DBHelper.Tests
             Assert.Equal(new[] { "cid", "dan" }, Names(page));
             Assert.Equal(4, recordcount);
             Assert.DoesNotContain("RECORD_COUNTINDEX", page.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
+            Assert.Equal(2, users.GetList(Items(), "", 1, 2, out recordcount).Rows.Count);
+            Assert.Equal(5, recordcount);
         }
 
         [Fact]

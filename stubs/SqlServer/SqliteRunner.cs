@@ -32,6 +32,7 @@ namespace SqlServerStandIn
         private static readonly Regex Identity = new Regex(@"\bint\s+identity\s*\(\s*\d+\s*,\s*\d+\s*\)(\s+primary\s+key)?", Options);
         private static readonly Regex LastIdentity = new Regex(@";?\s*\bselect\s+@@identity\b", Options);
         private static readonly Regex Top = new Regex(@"\bselect\s+top\s+(\d+)\s+", Options);
+        private static readonly Regex RowNumberWithoutOrder = new Regex(@"\brow_number\s*\(\s*\)\s*over\s*\(\s*\)", Options);
 
         private readonly SqliteConnection _connection;
         private readonly ConcurrentDictionary<string, string> _procedures;
@@ -110,10 +111,12 @@ namespace SqlServerStandIn
         }
 
         /// <summary>
-        /// SQLite没有的T-SQL：select top N、select @@identity、int identity(1,1)
+        /// SQLite没有的T-SQL：select top N、select @@identity、int identity(1,1)；同SQL Server一样拒绝没有order by的ROW_NUMBER() over()
         /// </summary>
         private static string Translate(string sql)
         {
+            if (RowNumberWithoutOrder.IsMatch(sql))
+                throw new Exception("The function 'ROW_NUMBER' must have an OVER clause with ORDER BY.");
             sql = Identity.Replace(sql, "integer primary key autoincrement");
             sql = LastIdentity.Replace(sql, ";select last_insert_rowid()");
             for (Match m; (m = Top.Match(sql)).Success;)

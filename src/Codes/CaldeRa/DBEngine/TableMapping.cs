@@ -131,6 +131,8 @@ namespace DBHelper
 
             if (!string.IsNullOrEmpty(orderexpression))
                 _sql.AppendFormat(" order by {0}", orderexpression);
+            else
+                _sql.AppendFormat(" order by (select null)");
             #endregion
 
             _sql.AppendFormat(") as ROW_NUM,count(*) over() as RECORD_COUNTINDEX,{0} from [{1}]",
