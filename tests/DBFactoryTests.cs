@@ -83,21 +83,22 @@ namespace DBHelper.Tests
         }
 
         [Fact]
-        public void ClosingEachReaderClosesItsConnection()
+        public void ClosingEachReaderOrItsFailureClosesItsConnection()
         {
             string table = _standIn.CreateUsers(("ann", 30), ("bob", 40));
             DBFactory onePooledConnection = new DBFactory(_standIn.ConnectionString + "Max Pool Size=1;Connect Timeout=3;");
             string sql = "select Name from [" + table + "] where Age > @age";
-            Func<SqlDataReader>[] forms =
+            Func<string, SqlDataReader>[] forms =
             {
-                () => onePooledConnection.GetDataReader(CommandType.Text, "select Name from [" + table + "] where Age > 35"),
-                () => onePooledConnection.GetDataReader(CommandType.Text, sql, new NameObjectCollection(new[] { "age" }, new object[] { 35 })),
-                () => onePooledConnection.GetDataReader(CommandType.Text, sql, new[] { new SqlParameter("@age", 35) }),
+                s => onePooledConnection.GetDataReader(CommandType.Text, s.Replace("@age", "35")),
+                s => onePooledConnection.GetDataReader(CommandType.Text, s, new NameObjectCollection(new[] { "age" }, new object[] { 35 })),
+                s => onePooledConnection.GetDataReader(CommandType.Text, s, new[] { new SqlParameter("@age", 35) }),
             };
 
-            foreach (Func<SqlDataReader> form in forms)
+            foreach (Func<string, SqlDataReader> form in forms)
             {
-                using (SqlDataReader reader = form())
+                Assert.Throws<InvalidOperationException>(() => form(""));
+                using (SqlDataReader reader = form(sql))
                 {
                     Assert.True(reader.Read());
                     Assert.Equal("bob", reader.GetString(0));

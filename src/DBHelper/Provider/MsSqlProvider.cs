@@ -312,7 +312,16 @@ namespace DBHelper.DBProvider
         {
             SqlConnection conn = new SqlConnection(connectionString);
             if (conn.State != ConnectionState.Open) conn.Open();
-            SqlDataReader result = ExecuteReader(conn, sqlstring, cmdType);   //这里不能关闭conn
+            SqlDataReader result;
+            try
+            {
+                result = ExecuteReader(conn, sqlstring, cmdType);   //这里不能关闭conn
+            }
+            catch
+            {
+                conn.Close();   //没有返回读取器时关闭conn
+                throw;
+            }
             return result;
         }
 
@@ -328,7 +337,16 @@ namespace DBHelper.DBProvider
         {
             SqlConnection conn = new SqlConnection(connectionString);
             if (conn.State != ConnectionState.Open) conn.Open();
-            SqlDataReader result = ExecuteReader(conn, sqlstring, cmdType, param);   //这里不能关闭conn
+            SqlDataReader result;
+            try
+            {
+                result = ExecuteReader(conn, sqlstring, cmdType, param);   //这里不能关闭conn
+            }
+            catch
+            {
+                conn.Close();   //没有返回读取器时关闭conn
+                throw;
+            }
             return result;
         }
 
@@ -344,7 +362,16 @@ namespace DBHelper.DBProvider
         {
             SqlConnection conn = new SqlConnection(connectionString);
             if (conn.State != ConnectionState.Open) conn.Open();
-            SqlDataReader result = ExecuteReader(conn, sqlstring, cmdType, param);   //这里不能关闭conn
+            SqlDataReader result;
+            try
+            {
+                result = ExecuteReader(conn, sqlstring, cmdType, param);   //这里不能关闭conn
+            }
+            catch
+            {
+                conn.Close();   //没有返回读取器时关闭conn
+                throw;
+            }
             return result;
         }
         #endregion
