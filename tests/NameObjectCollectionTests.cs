@@ -27,6 +27,7 @@ namespace DBHelper.Tests
             Assert.Equal(2, noc.Count);
 
             noc.Add("Name", "cid");
+            noc.Add("Age", null);
             noc.Add("Age", 30);
             Assert.Equal(3, noc.Count);
             Assert.Equal("cid", noc["Name"]);
@@ -45,7 +46,8 @@ namespace DBHelper.Tests
         {
             NameObjectCollection noc = new NameObjectCollection();
             noc.Add("Id", 7);
-            noc.Add("Name", "ann");
+            noc.Add("name", "ann");
+            noc.Add("Age", 30);
 
             Person person = (Person)noc.CreateModel(typeof(Person));
 

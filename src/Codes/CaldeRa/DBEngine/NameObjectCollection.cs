@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Specialized;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 
 namespace DBHelper
@@ -73,7 +74,7 @@ namespace DBHelper
         [MethodImpl(MethodImplOptions.NoInlining)]
         public new void Add(string name, object value)
         {
-            if (BaseGet(name) == null)
+            if (IndexOfKey(name) < 0)
             {
                 BaseAdd(name, value);
             }
@@ -128,7 +129,7 @@ namespace DBHelper
 
             foreach (var item in this)
             {
-                modeltype.GetProperty((string)item).SetValue(obj,
+                modeltype.GetProperty((string)item, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase)?.SetValue(obj,
                     this[(string)item], null);
             }
 
