@@ -48,7 +48,7 @@ namespace RowMapping
                         okValue = decimal.Parse(dr[pInfo.Name].ToString());          
                     else if (tPropertyType == typeof(long) || tPropertyType == typeof(long?))
                         okValue = long.Parse(dr[pInfo.Name].ToString());                 
-                    else if (tPropertyType == typeof(DateTime))
+                    else if (tPropertyType == typeof(DateTime) || tPropertyType == typeof(DateTime?))
                         okValue = DateTime.Parse(dr[pInfo.Name].ToString());
                     else if (tPropertyType == typeof(bool) || tPropertyType == typeof(bool?))
                         okValue = (dr[pInfo.Name].ToString() != "False" && dr[pInfo.Name].ToString() != "0");
@@ -98,7 +98,7 @@ namespace RowMapping
             T tInfo = new T();
             foreach (PropertyInfo pInfo in typeof(T).GetProperties())
             {
-                if (listColName.Contains(pInfo.Name))
+                if (listColName.Contains(pInfo.Name) && !(sdr[pInfo.Name] is DBNull))
                 {
                     pInfo.SetValue(tInfo, sdr[pInfo.Name], null);
                 }
