@@ -696,7 +696,7 @@ namespace DBHelper
         public int Count(Dictionary<string, SqlExpression> whereitems)
         {
             StringBuilder _sql = new StringBuilder();
-            _sql.AppendFormat("select count(*) as belratro_total_count from [{0}]",
+            _sql.AppendFormat("select count(*) as total_count from [{0}]",
                 this._tablename);
 
             #region 添加检索的条件建立SQlCommand中的Parameters属性
@@ -710,7 +710,7 @@ namespace DBHelper
             var rval = _dbfactory.Execute(_sql.ToString(),
                 CommandType.Text,
                 _objs);
-            return (int)rval.Rows[0]["belratro_total_count"];
+            return (int)rval.Rows[0]["total_count"];
         }
         #endregion
         #endregion
