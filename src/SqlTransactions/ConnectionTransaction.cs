@@ -177,7 +177,7 @@ namespace SqlTransactions
         public override NameObjectCollection ExecuteSingleRow(CommandType cmdType, string cmdText, NameObjectCollection cmdParms)
         {
             DataTable dt = ExecuteFill(cmdType, cmdText, cmdParms).Tables[0];
-            return (dt.Rows.Count > 0) ? Tool.DataRow2NoCst(dt.Rows[0]) : new NameObjectCollection();
+            return (dt.Rows.Count > 0) ? Tool.DataRow2NameObjectCollection(dt.Rows[0]) : new NameObjectCollection();
         }
 
 
@@ -227,7 +227,7 @@ namespace SqlTransactions
             SqlCommand cmd = new SqlCommand(cmdText, _helper, _trans);
             cmd.CommandType = cmdType;
             if (cmdParms != null)
-                cmd.Parameters.AddRange(MsSqlProvider.FormatOracleParams(cmdParms));
+                cmd.Parameters.AddRange(MsSqlProvider.FormatSqlParams(cmdParms));
             return cmd;
         }
 

@@ -12,7 +12,7 @@ namespace DBHelper
         /// </summary>
         /// <param name="dr">SQL DataRow</param>
         /// <returns>NameObjectCollection对象</returns>
-        public static NameObjectCollection DataRow2NoCst(DataRow dr)
+        public static NameObjectCollection DataRow2NameObjectCollection(DataRow dr)
         {
             NameObjectCollection noc = new NameObjectCollection();
 

@@ -139,7 +139,7 @@ namespace DBHelper.DBProvider
                 cmd.CommandType = cmdType;
 
                 if (param != null)
-                    cmd.Parameters.AddRange(FormatOracleParams(param));
+                    cmd.Parameters.AddRange(FormatSqlParams(param));
 
                 PrepareCommand(cmd, conn, sqlstring);
                 result = cmd.ExecuteNonQuery();
@@ -165,7 +165,7 @@ namespace DBHelper.DBProvider
                 cmd.CommandText = sqlstring;
                 cmd.CommandType = cmdType;
 
-                SqlParameter[] cmdParams = FormatOracleParams(param);
+                SqlParameter[] cmdParams = FormatSqlParams(param);
 
                 foreach (SqlParameter p in cmdParams)
                 {   // check for derived output value with no value assigned
@@ -231,7 +231,7 @@ namespace DBHelper.DBProvider
         public NameObjectCollection ExecuteSingleRow(string connectionString, CommandType cmdType, string sqlstring)
         {
             DataTable dt = GetData(connectionString, sqlstring, (NameObjectCollection)null, cmdType).Tables[0];
-            return (dt.Rows.Count > 0) ? Tool.DataRow2NoCst(dt.Rows[0]) : new NameObjectCollection();
+            return (dt.Rows.Count > 0) ? Tool.DataRow2NameObjectCollection(dt.Rows[0]) : new NameObjectCollection();
         }
 
         /// <summary>
@@ -245,7 +245,7 @@ namespace DBHelper.DBProvider
         public NameObjectCollection ExecuteSingleRow(string connectionString, CommandType cmdType, string sqlstring, NameObjectCollection param)
         {
             DataTable dt = GetData(connectionString, sqlstring, param, cmdType).Tables[0];
-            return (dt.Rows.Count > 0) ? Tool.DataRow2NoCst(dt.Rows[0]) : new NameObjectCollection();
+            return (dt.Rows.Count > 0) ? Tool.DataRow2NameObjectCollection(dt.Rows[0]) : new NameObjectCollection();
         }
 
         /// <summary>
@@ -259,7 +259,7 @@ namespace DBHelper.DBProvider
         public NameObjectCollection ExecuteSingleRow(string connectionString, CommandType cmdType, string sqlstring, SqlParameter[] param)
         {
             DataTable dt = GetData(connectionString, sqlstring, param, cmdType).Tables[0];
-            return (dt.Rows.Count > 0) ? Tool.DataRow2NoCst(dt.Rows[0]) : new NameObjectCollection();
+            return (dt.Rows.Count > 0) ? Tool.DataRow2NameObjectCollection(dt.Rows[0]) : new NameObjectCollection();
         }
 
         /// <summary>
@@ -418,7 +418,7 @@ namespace DBHelper.DBProvider
                 cmd.CommandType = cmdType;
 
                 if (param != null)
-                    cmd.Parameters.AddRange(FormatOracleParams(param));
+                    cmd.Parameters.AddRange(FormatSqlParams(param));
 
                 PrepareCommand(cmd, conn, sqlstring);
                 result = cmd.ExecuteReader(CommandBehavior.CloseConnection);
@@ -531,7 +531,7 @@ namespace DBHelper.DBProvider
                 cmd.CommandType = cmdType;
 
                 if (param != null)
-                    cmd.Parameters.AddRange(FormatOracleParams(param));
+                    cmd.Parameters.AddRange(FormatSqlParams(param));
 
                 PrepareCommand(cmd, conn, sqlstring);
                 SqlDataAdapter sda = new SqlDataAdapter(cmd);
@@ -576,7 +576,7 @@ namespace DBHelper.DBProvider
         /// </summary>
         /// <param name="param">参数(值为SqlParameter时原样使用，用于输出参数)</param>
         /// <returns>SqlParameter数组</returns>
-        internal static SqlParameter[] FormatOracleParams(NameObjectCollection param)
+        internal static SqlParameter[] FormatSqlParams(NameObjectCollection param)
         {
             SqlParameter[] result = new SqlParameter[param.Count];
             for (int i = 0; i < param.Count; i++)
