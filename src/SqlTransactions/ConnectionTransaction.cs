@@ -13,7 +13,7 @@ namespace SqlTransactions
     /// </summary>
     internal class ConnectionTransaction : Transaction, IDisposable
     {
-        private SqlConnection _helper;
+        private SqlConnection _connection;
         private SqlTransaction _trans;
 
         /// <summary>
@@ -34,7 +34,7 @@ namespace SqlTransactions
             if (disposing)
             {
                 _trans.Dispose();
-                _helper.Dispose();
+                _connection.Dispose();
             }
         }
 
@@ -45,9 +45,9 @@ namespace SqlTransactions
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal ConnectionTransaction(string connectionString)
         {
-            _helper = new SqlConnection(connectionString);
-            _helper.Open();
-            _trans = _helper.BeginTransaction();
+            _connection = new SqlConnection(connectionString);
+            _connection.Open();
+            _trans = _connection.BeginTransaction();
         }
 
 
@@ -224,7 +224,7 @@ namespace SqlTransactions
         [MethodImpl(MethodImplOptions.NoInlining)]
         private SqlCommand CreateCommand(CommandType cmdType, string cmdText, NameObjectCollection cmdParms)
         {
-            SqlCommand cmd = new SqlCommand(cmdText, _helper, _trans);
+            SqlCommand cmd = new SqlCommand(cmdText, _connection, _trans);
             cmd.CommandType = cmdType;
             if (cmdParms != null)
                 cmd.Parameters.AddRange(MsSqlProvider.FormatSqlParams(cmdParms));
