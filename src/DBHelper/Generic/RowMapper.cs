@@ -118,7 +118,7 @@ namespace RowMapping
             foreach (DataRow dr in dt.Rows)
                 list.Add(FromDataRow(dr));
 
-            return (new List<T>(list)).ToArray();
+            return list.ToArray();
         }
 
         /// <summary>
@@ -132,7 +132,7 @@ namespace RowMapping
             foreach (DataRow dr in dt.Rows)
                 list.Add(FromDataRow(dr));
 
-            return (new List<T>(list));
+            return list;
         }
     }
 }

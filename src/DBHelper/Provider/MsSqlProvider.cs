@@ -482,7 +482,7 @@ namespace DBHelper.DBProvider
         /// <returns>Dataset对象</returns>
         private DataSet GetData(string connectionString, string sqlstring, NameObjectCollection param, CommandType cmdType)
         {
-            DataSet ds = new DataSet();
+            DataSet ds;
             using (SqlConnection conn = new SqlConnection(connectionString))
             {
                 if (conn.State != ConnectionState.Open) conn.Open();
@@ -502,7 +502,7 @@ namespace DBHelper.DBProvider
         /// <returns>Dataset对象</returns>
         private DataSet GetData(string connectionString, string sqlstring, SqlParameter[] param, CommandType cmdType)
         {
-            DataSet ds = new DataSet();
+            DataSet ds;
             using (SqlConnection conn = new SqlConnection(connectionString))
             {
                 if (conn.State != ConnectionState.Open) conn.Open();
