@@ -1,35 +1,36 @@
 using System.Data;
 using System.Data.SqlClient;
+using DBHelper;
 
 namespace DataAbstractions
 {
 	internal interface IDatabaseExecutor
 	{
 
-		DBHelper.NameObjectCollection ExecuteSingleRow(string connectionString, System.Data.CommandType cmdType, string cmdText);
+		NameObjectCollection ExecuteSingleRow(string connectionString, CommandType cmdType, string cmdText);
 
-		DBHelper.NameObjectCollection ExecuteSingleRow(string connectionString, System.Data.CommandType cmdType, string cmdText, DBHelper.NameObjectCollection ncoParams);
+		NameObjectCollection ExecuteSingleRow(string connectionString, CommandType cmdType, string cmdText, NameObjectCollection ncoParams);
 
-		DBHelper.NameObjectCollection ExecuteSingleRow(string connectionString, System.Data.CommandType cmdType, string cmdText, System.Data.SqlClient.SqlParameter[] cmdParams);
+		NameObjectCollection ExecuteSingleRow(string connectionString, CommandType cmdType, string cmdText, SqlParameter[] cmdParams);
 
-		int ExecuteNonQuery(string connectionString, System.Data.CommandType cmdType, string cmdText);
+		int ExecuteNonQuery(string connectionString, CommandType cmdType, string cmdText);
 
-		int ExecuteNonQuery(string connectionString, System.Data.CommandType cmdType, string cmdText, DBHelper.NameObjectCollection ncoParams);
+		int ExecuteNonQuery(string connectionString, CommandType cmdType, string cmdText, NameObjectCollection ncoParams);
 
-		int ExecuteNonQuery(string connectionString, System.Data.CommandType cmdType, string cmdText, DBHelper.NameObjectCollection ncoParams, ref DBHelper.NameObjectCollection ncoOutput);
+		int ExecuteNonQuery(string connectionString, CommandType cmdType, string cmdText, NameObjectCollection ncoParams, ref NameObjectCollection ncoOutput);
 
-		int ExecuteNonQuery(string connectionString, System.Data.CommandType cmdType, string cmdText, System.Data.SqlClient.SqlParameter[] cmdParams);
+		int ExecuteNonQuery(string connectionString, CommandType cmdType, string cmdText, SqlParameter[] cmdParams);
 
-		System.Data.DataSet ExecuteFill(string connectionString, System.Data.CommandType cmdType, string cmdText);
+		DataSet ExecuteFill(string connectionString, CommandType cmdType, string cmdText);
 
-		System.Data.DataSet ExecuteFill(string connectionString, System.Data.CommandType cmdType, string cmdText, DBHelper.NameObjectCollection ncoParams);
+		DataSet ExecuteFill(string connectionString, CommandType cmdType, string cmdText, NameObjectCollection ncoParams);
 
-		System.Data.DataSet ExecuteFill(string connectionString, System.Data.CommandType cmdType, string cmdText, System.Data.SqlClient.SqlParameter[] cmdParams);
+		DataSet ExecuteFill(string connectionString, CommandType cmdType, string cmdText, SqlParameter[] cmdParams);
 
-		System.Data.SqlClient.SqlDataReader ExecuteReader(string connectionString, System.Data.CommandType cmdType, string cmdText);
+		SqlDataReader ExecuteReader(string connectionString, CommandType cmdType, string cmdText);
 
-		System.Data.SqlClient.SqlDataReader ExecuteReader(string connectionString, System.Data.CommandType cmdType, string cmdText, DBHelper.NameObjectCollection ncoParams);
+		SqlDataReader ExecuteReader(string connectionString, CommandType cmdType, string cmdText, NameObjectCollection ncoParams);
 
-		System.Data.SqlClient.SqlDataReader ExecuteReader(string connectionString, System.Data.CommandType cmdType, string cmdText, System.Data.SqlClient.SqlParameter[] cmdParams);
+		SqlDataReader ExecuteReader(string connectionString, CommandType cmdType, string cmdText, SqlParameter[] cmdParams);
 	}
 }
