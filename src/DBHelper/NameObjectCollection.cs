@@ -72,7 +72,7 @@ namespace DBHelper
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public new void Add(string name, object value)
+        public void Add(string name, object value)
         {
             if (IndexOfKey(name) < 0)
             {
@@ -85,19 +85,19 @@ namespace DBHelper
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public new void RemoveAt(int index)
+        public void RemoveAt(int index)
         {
             BaseRemoveAt(index);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public new void Remove(string name)
+        public void Remove(string name)
         {
             BaseRemove(name);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public new void Clear()
+        public void Clear()
         {
             BaseClear();
         }
