@@ -312,16 +312,7 @@ namespace DBHelper.DBProvider
         {
             SqlConnection conn = new SqlConnection(connectionString);
             if (conn.State != ConnectionState.Open) conn.Open();
-            SqlDataReader result;
-            try
-            {
-                result = ExecuteReader(conn, sqlstring, cmdType);   //这里不能关闭conn
-            }
-            catch
-            {
-                conn.Close();   //没有返回读取器时关闭conn
-                throw;
-            }
+            SqlDataReader result = CloseOnFailure(conn, () => ExecuteReader(conn, sqlstring, cmdType));   //这里不能关闭conn
             return result;
         }
 
@@ -337,16 +328,7 @@ namespace DBHelper.DBProvider
         {
             SqlConnection conn = new SqlConnection(connectionString);
             if (conn.State != ConnectionState.Open) conn.Open();
-            SqlDataReader result;
-            try
-            {
-                result = ExecuteReader(conn, sqlstring, cmdType, param);   //这里不能关闭conn
-            }
-            catch
-            {
-                conn.Close();   //没有返回读取器时关闭conn
-                throw;
-            }
+            SqlDataReader result = CloseOnFailure(conn, () => ExecuteReader(conn, sqlstring, cmdType, param));   //这里不能关闭conn
             return result;
         }
 
@@ -362,16 +344,7 @@ namespace DBHelper.DBProvider
         {
             SqlConnection conn = new SqlConnection(connectionString);
             if (conn.State != ConnectionState.Open) conn.Open();
-            SqlDataReader result;
-            try
-            {
-                result = ExecuteReader(conn, sqlstring, cmdType, param);   //这里不能关闭conn
-            }
-            catch
-            {
-                conn.Close();   //没有返回读取器时关闭conn
-                throw;
-            }
+            SqlDataReader result = CloseOnFailure(conn, () => ExecuteReader(conn, sqlstring, cmdType, param));   //这里不能关闭conn
             return result;
         }
         #endregion
@@ -470,6 +443,25 @@ namespace DBHelper.DBProvider
                 conn.Open();
 
             cmd.Connection = conn;
+        }
+
+        /// <summary>
+        /// 执行read，没有返回读取器时关闭conn
+        /// </summary>
+        /// <param name="conn">SqlConnection</param>
+        /// <param name="read">返回读取器的操作</param>
+        /// <returns>SqlDataReader</returns>
+        private static SqlDataReader CloseOnFailure(SqlConnection conn, Func<SqlDataReader> read)
+        {
+            try
+            {
+                return read();
+            }
+            catch
+            {
+                conn.Close();
+                throw;
+            }
         }
 
         /// <summary>
